@@ -1,0 +1,110 @@
+using CyviRel.EOT.Dynamics.Configuration;
+using System;
+using System.CodeDom.Compiler;
+using System.Resources;
+
+namespace CyviRel.EOT.Dynamics
+{
+    /// <summary>
+    /// Turns a filter string into a Dynamics FilterExpression. Conditions are chained only with
+    /// "and"; each is either "attribute is [not] null" or "attribute &lt;op&gt; value", where the
+    /// value is a bare integer or a double-quoted string.
+    /// </summary>
+    internal class FilterParser
+    {
+        /// <summary>
+        /// Matches are consumed in sequence by NextMatch, and the regex is not anchored, so text
+        /// that fits no condition is skipped rather than rejected. Inside a quoted value, a quote
+        /// or backslash must be escaped with a backslash, but the escape is kept in the captured
+        /// text as is.
+        /// </summary>
+        private const string ConditionParseRegex =
+            "\\s*(?<attribute>\\w+)\\s*(?:(?<null>is(?<notnull>\\s+not)?\\s+null)|(?<value>(?<operator>==?|<>|>|<|<=|>=)\\s*(?:(?<number>\\d+)|\"(?<string>(?:\\\\[\"\\\\]|[^\\\\\"])+)\")))(?:\\s+and\\s+)?";
+
+        public static Microsoft.Xrm.Sdk.Query.FilterExpression
+            ParseFilterExpression(string filterString, EntityInfo entityInfo)
+        {
+            System.Text.RegularExpressions.Regex
+                myRegex = new System.Text.RegularExpressions.Regex(ConditionParseRegex);
+            System.Text.RegularExpressions.Match m = myRegex.Match(filterString);
+            Microsoft.Xrm.Sdk.Query.FilterExpression
+                fOut = new Microsoft.Xrm.Sdk.Query.FilterExpression();
+
+            while (m.Success)
+            {
+                string attribute = m.Groups["attribute"].Value;
+
+                // The null group and the value group are alternatives in the regex, so exactly one
+                // of them succeeds for each match.
+                if (m.Groups["null"].Success == true)
+                {
+                    if (m.Groups["notnull"].Success == true)
+                        fOut.AddCondition(attribute, Microsoft.Xrm.Sdk.Query.ConditionOperator.NotNull);
+                    else
+                        fOut.AddCondition(attribute, Microsoft.Xrm.Sdk.Query.ConditionOperator.Null);
+                }
+                else if (m.Groups["value"].Success == true)
+                {
+                    string operatorString = m.Groups["operator"].Value;
+                    string value = "";
+
+                    if (m.Groups["string"].Success == true)
+                    {
+                        value = m.Groups["string"].Value;
+                    }
+                    else
+                    {
+                        value = m.Groups["number"].Value;
+                    }
+
+                    // Get Correct value
+                    DynamicsTypeMapping valueMapping;
+                    Object correctValue = value;
+
+                    // GetAttribute is called for every value condition, so the attribute name must
+                    // exist in entityInfo. When a type mapping exists, the raw text goes through a
+                    // round trip via the CRM value, so the condition gets a typed value instead of
+                    // a string.
+                    if (DynamicsTypeMappings.TryGetMapping(entityInfo.GetAttribute(attribute).AttributeType.Value,
+                            out valueMapping))
+                    {
+                        var xrmValue = valueMapping.GetCrmValue(RequestedColumn.Null, null, value);
+                        correctValue = valueMapping.GetValue(RequestedColumn.Null, xrmValue);
+                    }
+
+                    // The regex accepts "==", but GetAsCondition has no case for it, so "=="
+                    // reaches the default branch and throws.
+                    var condition = GetAsCondition(operatorString);
+
+                    fOut.AddCondition(attribute, condition, correctValue);
+                }
+
+                m = m.NextMatch();
+            }
+
+            return fOut;
+        }
+
+        private static Microsoft.Xrm.Sdk.Query.ConditionOperator
+            GetAsCondition(string conditionString)
+        {
+            switch (conditionString)
+            {
+                case "=":
+                    return Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal;
+                case "<>":
+                    return Microsoft.Xrm.Sdk.Query.ConditionOperator.NotEqual;
+                case "<":
+                    return Microsoft.Xrm.Sdk.Query.ConditionOperator.LessThan;
+                case "<=":
+                    return Microsoft.Xrm.Sdk.Query.ConditionOperator.LessEqual;
+                case ">":
+                    return Microsoft.Xrm.Sdk.Query.ConditionOperator.GreaterThan;
+                case ">=":
+                    return Microsoft.Xrm.Sdk.Query.ConditionOperator.GreaterEqual;
+                default:
+                    throw new ArgumentException($"Unknown condition: {conditionString}");
+            }
+        }
+    }
+}
