@@ -8,7 +8,8 @@ using System.Linq;
 using CyviRel.EOT.Dynamics.DashboardGeneration;
 using System.Threading;
 using System.ServiceModel.PeerResolvers;
-using CyviRel.EOT.Dynamics.Helpers;
+using Extensibility = MFiles.Extensibility;
+using VAF = MFiles.VAF;
 using Newtonsoft.Json.Linq;
 using CyviRel.EOT.Dynamics.Configuration;
 using Microsoft.Xrm.Sdk.Metadata;
@@ -226,7 +227,7 @@ namespace CyviRel.EOT.Dynamics
         /// At save / object type update, update the types of the values.
         /// </summary>
         protected override bool UpdateColumnMapping(
-          ref Extensibility.Framework.ExternalObjectTypes.ExternalObjectTypeConfiguration<Configuration.ConfigurationRoot, Configuration.ColumnMappingData> config)
+          ref Extensibility.Framework.ExternalObjectTypes.ExternalObjectTypeConfiguration<ConfigurationRoot, Configuration.ColumnMappingData> config)
         {
             // The base mapping is updated first, and the column types are then filled in on top of
             // its result.
@@ -259,7 +260,7 @@ namespace CyviRel.EOT.Dynamics
         }
 
         protected override IEnumerable<int> GetPropertyDatatypes(Extensibility.Applications.IOperationContext operationContext,
-            Extensibility.Framework.ExternalObjectTypes.ExternalObjectTypeConfiguration<Configuration.ConfigurationRoot, Configuration.ColumnMappingData> config, ref JArray arguments)
+            Extensibility.Framework.ExternalObjectTypes.ExternalObjectTypeConfiguration<ConfigurationRoot, Configuration.ColumnMappingData> config, ref JArray arguments)
         {
             // Only "target" requests that name a column are answered; null tells the caller there
             // are no datatypes to offer.
@@ -355,8 +356,8 @@ namespace CyviRel.EOT.Dynamics
                         case Configuration.MultiOptionSetValueConversionMethod.NoConversion:
                             // Without conversion the source type from the copied mapping is kept.
                             break;
-                        case Configuration.MultiOptionSetValueConversionMethod.Separator:
-                        case Configuration.MultiOptionSetValueConversionMethod.Serialize:
+                        case Configuration.MultiOptionSetValueConversionMethod.MultiOptionSetToString:
+                        case Configuration.MultiOptionSetValueConversionMethod.MultiOptionSetToStringSingle:
                             result.SourceType = (int)OleDbType.WChar;
                             break;
                     }

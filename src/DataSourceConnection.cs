@@ -8,7 +8,7 @@ namespace CyviRel.EOT.Dynamics {
 	using System.Xml.Serialization;
 
 	//External references
-	using NLog;
+	using global::NLog;
 	using MFilesAPI;
 	using MFiles.Extensibility;
 	using MFiles.Extensibility.Authentication;

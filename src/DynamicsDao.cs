@@ -6,8 +6,8 @@ using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using CyviRel.DynamicsCRM.MFCrmServiceDiscovery;
 using CyviRel.EOT.Dynamics.Configuration;
-using CyviRel.Extensibility.Authentication;
-using CyviRel.Extensibility.ExternalRepositories;
+using MFiles.Extensibility.Authentication;
+using MFiles.Extensibility.ExternalRepositories;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -121,7 +121,7 @@ namespace CyviRel.EOT.Dynamics
 			DefaultStatesDictionary = new Dictionary<int, int>();
 
 
-			if (connectionSettings.AuthType == AuthenticationType.OAuth)
+			if (connectionSettings.AuthType == Configuration.AuthenticationType.OAuth)
 			{
 				// OAuth takes user credentials from the authentication data and writes them into
 				// the settings, so GetConnectionString sees them; other types need a client secret

@@ -7,6 +7,7 @@ using MFiles.Extensibility;
 using MFiles.Extensibility.Framework;
 using MFiles.Extensibility.Framework.ExternalObjectTypes;
 using Newtonsoft.Json;
+using ColumnMappingData = CyviRel.EOT.Dynamics.Configuration.ColumnMappingData;
 using System;
 using System.Collections.Generic;
 

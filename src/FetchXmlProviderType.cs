@@ -1,5 +1,5 @@
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.AdminConfigurations;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Configuration.AdminConfigurations;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Runtime;

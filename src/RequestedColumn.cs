@@ -123,7 +123,7 @@ namespace CyviRel.EOT.Dynamics
                 OffsetOperation = TimeOffsetOperation.TZConversion;
             }
 
-            if (columnMapping.BooleanValueConversionFunction != BooleanValueConversionFunction.None)
+            if (columnMapping.BooleanValueConversionFunction != BooleanValueConversionMethod.NoConversion)
             {
                 // The lower-cased enum name becomes the conversion key. Parameters are added in
                 // the order false text, then true text, falling back to "false"/"true".
@@ -131,7 +131,7 @@ namespace CyviRel.EOT.Dynamics
                 ExplicitConversionParameters.Add(columnMapping.FalseStringValue ?? "false");
                 ExplicitConversionParameters.Add(columnMapping.TrueStringValue ?? "true");
             }
-            else if (columnMapping.MultiOptionSetValueConversionFunction != MultiOptionSetValueConversionFunction.None)
+            else if (columnMapping.MultiOptionSetValueConversionFunction != MultiOptionSetValueConversionMethod.NoConversion)
             {
                 ExplicitConversion = columnMapping.MultiOptionSetValueConversionFunction.ToString().ToLower();
             }

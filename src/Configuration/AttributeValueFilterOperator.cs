@@ -1,4 +1,4 @@
-using CyviRel.VAF.Configuration;
+using MFiles.VAF.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using CyviRel.EOT.Dynamics.Configuration;
-using CyviRel.Extensibility.Framework.ExternalObjectTypes;
+using MFiles.Extensibility.Framework.ExternalObjectTypes;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -17,7 +17,7 @@ namespace CyviRel.EOT.Dynamics.Configuration
 		/// below is built from it, and the entity name set by the select upgrade is needed to look
 		/// up entity info.
 		/// </summary>
-		public static void UpgradeObjectTypeToEotConfiguration(CyviRelAPI.ObjTypeAdmin objectTypeAdmin, ref ExternalObjectTypeConfiguration<ConfigurationRoot, ColumnMappingData> config)
+		public static void UpgradeObjectTypeToEotConfiguration(MFilesAPI.ObjTypeAdmin objectTypeAdmin, ref ExternalObjectTypeConfiguration<ConfigurationRoot, ColumnMappingData> config)
 		{
 			UpgradeConnectionString(objectTypeAdmin.ConnectionString, ref config);
 			UpgradeSelectStatement(objectTypeAdmin.SelectStatement, ref config);

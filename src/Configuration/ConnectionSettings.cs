@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.AdminConfigurations;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Configuration.AdminConfigurations;
 using System.Data.SqlClient;
-using CyviRel.VAF.Configuration.JsonEditor;
+using MFiles.VAF.Configuration.JsonEditor;
 using System.Runtime.Serialization;
 using System.Net;
 using System.Security;

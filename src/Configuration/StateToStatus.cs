@@ -1,5 +1,5 @@
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.AdminConfigurations;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Configuration.AdminConfigurations;
 using System.Runtime.Serialization;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json;

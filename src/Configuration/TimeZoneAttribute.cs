@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using CyviRel.VAF.Configuration;
-using CyviRel.VAF.Configuration.JsonEditor;
-using CyviRel.VAF.Configuration.AdminConfigurations;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Configuration.JsonEditor;
+using MFiles.VAF.Configuration.AdminConfigurations;
 
 namespace CyviRel.EOT.Dynamics.Configuration
 {

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Extensibility = MFiles.Extensibility;
 using CyviRel.EOT.Dynamics.Configuration;
 using MFiles.Extensibility.ExternalObjectTypes;
 using MFiles.Extensibility.Framework.ExternalObjectTypes;
