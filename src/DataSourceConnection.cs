@@ -588,8 +588,7 @@ namespace CyviRel.EOT.Dynamics {
             // Defaults		
             foreach (var state in Config.CustomConfiguration.DefaultStates)
             {
-                // The configured default states are added to the DAO's dictionary on each call.
-                Context.Dao.DefaultStatesDictionary.Add(state.State, state.Status);
+                Context.Dao.DefaultStatesDictionary[state.State] = state.Status;
             }
 
             // Optimize performance by only retrieving the attributes of the mapped columns
@@ -693,7 +692,7 @@ namespace CyviRel.EOT.Dynamics {
             // Defaults		
             foreach (var state in Config.CustomConfiguration.DefaultStates)
             {
-                Context.Dao.DefaultStatesDictionary.Add(state.State, state.Status);
+                Context.Dao.DefaultStatesDictionary[state.State] = state.Status;
             }
 
             // Optimize performance by only retrieving the attributes of the mapped columns

@@ -634,9 +634,9 @@ namespace CyviRel.EOT.Dynamics
 				// InvalidCastException.
 				OptionSetValue stateOptionSet = ((OptionSetValue)stateVal);
 				int stateVal2 = stateOptionSet.Value;
-				// The constructor always sets an empty dictionary, so unless a caller sets this to
-				// null every statecode without an explicit statuscode throws ArgumentException.
-				if (DefaultStatesDictionary != null)
+				// Configured default states are used when there are any; otherwise the built-in
+				// mapping below applies.
+				if (DefaultStatesDictionary != null && DefaultStatesDictionary.Count > 0)
 				{
 					//Use state mapping function
 					int status2 = 0;

@@ -72,8 +72,6 @@ namespace CyviRel.EOT.Dynamics
                         correctValue = valueMapping.GetValue(RequestedColumn.Null, xrmValue);
                     }
 
-                    // The regex accepts "==", but GetAsCondition has no case for it, so "=="
-                    // reaches the default branch and throws.
                     var condition = GetAsCondition(operatorString);
 
                     fOut.AddCondition(attribute, condition, correctValue);
@@ -91,6 +89,7 @@ namespace CyviRel.EOT.Dynamics
             switch (conditionString)
             {
                 case "=":
+                case "==":
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal;
                 case "<>":
                     return Microsoft.Xrm.Sdk.Query.ConditionOperator.NotEqual;

@@ -166,12 +166,10 @@ namespace CyviRel.EOT.Dynamics.Configuration
 										case "booltostring":
 											mapping.BooleanValueConversionFunction = BooleanValueConversionMethod.BoolToString;
 											var boolparams = convertMatch.Groups["parameters"].Value.Split('/');
-											// The true and false strings are read but not stored
-											// in the mapping.
 											if (boolparams.Length == 2)
 											{
-												string trueStr = boolparams[0];
-												string falseStr = boolparams[1];
+												mapping.TrueStringValue = boolparams[0];
+												mapping.FalseStringValue = boolparams[1];
 											}
 											break;
 										case "booltoint":
@@ -301,7 +299,7 @@ namespace CyviRel.EOT.Dynamics.Configuration
 
 					}
 					if (sourceColumn.Values.Any())
-						mapping.Filter.ValueToCompareTo = (string)sourceColumn.Values.First();
+						mapping.Filter.ValueToCompareTo = sourceColumn.Values.First()?.ToString();
 				}
 			}
 

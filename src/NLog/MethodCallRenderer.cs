@@ -76,8 +76,8 @@ namespace CyviRel.EOT.Dynamics.NLog
                     builder.Append(phase);
                     return;
                 case "return":
-                    // "return" renders only at End with exactly one parameter. At Begin it clears
-                    // the whole builder, wiping out text from earlier renderers in the layout.
+                    // "return" renders only at End with exactly one parameter; at Begin it adds
+                    // nothing.
                     if (phase == Phase.End)
                     {
                         if (logEvent.Parameters != null && logEvent.Parameters.Length > 0 &&
@@ -88,8 +88,6 @@ namespace CyviRel.EOT.Dynamics.NLog
                             builder.Append(param);
                         }
                     }
-                    else
-                        builder.Clear();
                     return;
                 default:
                     if (phase == Phase.Begin && logEvent.Parameters != null &&
@@ -107,8 +105,6 @@ namespace CyviRel.EOT.Dynamics.NLog
                             builder.Append(param);
                         }
                     }
-                    else
-                        builder.Clear();
                     break;
             }
         }
