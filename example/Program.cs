@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using CyviRel.EOT.Dynamics;
+using TimeZoneAttribute = CyviRel.EOT.Dynamics.Configuration.TimeZoneAttribute;
 using MFiles.Extensibility.Applications;
 using MFiles.Extensibility.Authentication;
 using MFiles.Extensibility.ExternalObjectTypes;
@@ -161,6 +162,10 @@ namespace Example
                         connection.DeleteItem(id);
                         Console.WriteLine("deleted: " + words[1]);
                     }
+                    break;
+                case "timezones":
+                    foreach (var option in new TimeZoneAttribute().GetOptions(null))
+                        Console.WriteLine(option.Value + "\t" + option.Label);
                     break;
                 case "dashboard":
                     Console.WriteLine(service.GetDashboardContent(context, words.Length > 1 ? words[1] : ""));
