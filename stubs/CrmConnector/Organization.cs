@@ -105,8 +105,7 @@ namespace Microsoft.Xrm.Tooling.Connector
 
         private static OrganizationResponse Respond(OrganizationResponse response, string key, object value)
         {
-            if (key != null)
-                response.Results[key] = value;
+            response.Results[key] = value;
             return response;
         }
 

@@ -7,7 +7,6 @@ using System.Net;
 using System.Runtime.Serialization;
 using System.Text;
 using MFiles.VAF.Configuration.AdminConfigurations;
-using MFiles.VAF.Configuration.Domain;
 
 namespace MFiles.VAF.Configuration
 {

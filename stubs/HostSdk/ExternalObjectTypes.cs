@@ -275,10 +275,7 @@ namespace MFiles.Extensibility.Framework.ExternalObjectTypes
 
         public ExternalObjectTypeConfigurationManager(VaultApplication vaultApplication)
         {
-            VaultApplication = vaultApplication;
         }
-
-        public VaultApplication VaultApplication { get; }
 
         public IEnumerable<string> GetAvailableConfigurations(IOperationContext context, IExternalObjectTypeService service) =>
             configurations.Keys.ToList();
@@ -296,12 +293,9 @@ namespace MFiles.Extensibility.Framework.ExternalObjectTypes
         protected ExternalObjectTypeConnectionBase(ExternalObjectTypeConfiguration config, CancellationToken stopToken)
         {
             PlaceholderOnly = config?.PlaceholderOnly ?? false;
-            StopToken = stopToken;
         }
 
         public bool PlaceholderOnly { get; }
-        protected CancellationToken StopToken { get; }
-        protected bool Interrupted { get; private set; }
 
         public abstract void CloseConnectionImpl();
         public abstract void PrepareForDataRetrieval();
@@ -325,7 +319,6 @@ namespace MFiles.Extensibility.Framework.ExternalObjectTypes
 
         public virtual void Interrupt()
         {
-            Interrupted = true;
         }
 
         public void Dispose()
