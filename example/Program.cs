@@ -35,7 +35,7 @@ namespace Example
             application = new Application();
             context = new OperationContext();
             Console.WriteLine(application.Start(context));
-            Console.WriteLine("Services: " + string.Join(", ", application.Services.Select(s => s?.Name ?? "null")));
+            Console.WriteLine("Services: " + string.Join(", ", application.Services.Select(s => s?.Name ?? "null")) + (application.Services.All(s => s == null) ? " (no service was created)" : ""));
 
             // Behind the licence check: the service is created the way Application.CreateServices does.
             Load(args[0]);
