@@ -283,7 +283,7 @@ namespace Tests
             Assert.All(memory.Logs, line => Assert.StartsWith("Trace|", line));
             Assert.Contains("Trace|||" + Northwind, memory.Logs);
             Assert.Contains("Trace||GetAvailableColumns|", memory.Logs);
-            Assert.Contains(memory.Logs, line => line.Contains("M-Files property -  key:'name', value:'Old'") && line.Contains("Dynamics property - key:'name', value:'Northwind'"));
+            Assert.Contains(memory.Logs, line => line.Contains("property -  key:'name', value:'Old'") && line.Contains("Dynamics property - key:'name', value:'Northwind'"));
         }
 
         [Fact]

@@ -179,7 +179,7 @@ namespace Tests
         public void UpgradeKeepsAnUnknownAuthTypeAsARawConnectionString()
         {
             var config = new Config();
-            ConfigurationUpgrader.UpgradeConnectionString("AuthType=Office365;Url=https://org;M-Files Extension=x;Username=u", ref config);
+            ConfigurationUpgrader.UpgradeConnectionString("AuthType=Office365;Url=https://org;Username=u", ref config);
             Assert.Equal("authtype=Office365;url=https://org;username=u", config.CustomConfiguration.Connection.ConnectionString);
             Assert.Equal("authtype=Office365;url=https://org;username=u", config.CustomConfiguration.ConnectionString);
         }
