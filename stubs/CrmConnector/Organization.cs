@@ -144,15 +144,16 @@ namespace Microsoft.Xrm.Tooling.Connector
         private static EntityMetadata GetMetadata(Table table)
         {
             string[] Flagged(string list) => table.Source[list]?.ToObject<string[]>() ?? new string[0];
+            string[] notRead = Flagged("notValidForRead"), notCreate = Flagged("notValidForCreate"), notUpdate = Flagged("notValidForUpdate");
             var metadata = new EntityMetadata { LogicalName = table.LogicalName };
             SetProperty(metadata, nameof(EntityMetadata.PrimaryIdAttribute), table.PrimaryIdAttribute);
             SetProperty(metadata, nameof(EntityMetadata.Attributes), table.Attributes.Select(a =>
             {
                 var attribute = new AttributeMetadata { LogicalName = a.Key };
                 SetProperty(attribute, nameof(AttributeMetadata.AttributeType), (AttributeTypeCode?)a.Value);
-                SetProperty(attribute, nameof(AttributeMetadata.IsValidForRead), (bool?)!Flagged("notValidForRead").Contains(a.Key));
-                SetProperty(attribute, nameof(AttributeMetadata.IsValidForCreate), (bool?)!Flagged("notValidForCreate").Contains(a.Key));
-                SetProperty(attribute, nameof(AttributeMetadata.IsValidForUpdate), (bool?)!Flagged("notValidForUpdate").Contains(a.Key));
+                SetProperty(attribute, nameof(AttributeMetadata.IsValidForRead), (bool?)!notRead.Contains(a.Key));
+                SetProperty(attribute, nameof(AttributeMetadata.IsValidForCreate), (bool?)!notCreate.Contains(a.Key));
+                SetProperty(attribute, nameof(AttributeMetadata.IsValidForUpdate), (bool?)!notUpdate.Contains(a.Key));
                 return attribute;
             }).ToArray());
             return metadata;
