@@ -212,7 +212,12 @@ namespace Microsoft.Xrm.Tooling.Connector
         {
             var table = GetTable(query.EntityName);
             var rows = (only != null ? new[] { only } : table.Records.AsEnumerable())
-                .Select(r => new Dictionary<string, object>(r.Attributes.ToDictionary(a => a.Key, a => a.Value)) { ["#"] = r });
+                .Select(r =>
+                {
+                    var row = r.Attributes.ToDictionary(a => a.Key, a => a.Value);
+                    row["#"] = r;
+                    return row;
+                });
             int position = 0;
             foreach (var link in query.LinkEntities)
                 rows = Join(rows, link, null, ++position);
