@@ -627,7 +627,7 @@ namespace CyviRel.EOT.Dynamics {
 			} catch (DynamicsUpdateConflictException) {
 				// An update conflict is reported with the localized conflict message instead of
 				// the DAO exception.
-				throw new Exception (Strings.ErrorUpdateConflict);
+				throw new Exception (string.Format(Strings.ErrorUpdateConflict, "modified"));
 			}
 
 			Helper.TraceFunctionEnd(ClassLogger);

@@ -237,7 +237,7 @@ namespace Tests
                 Assert.Equal(50, (int)host.Record(Northwind)["numberofemployees"]);
 
                 var conflict = Assert.ThrowsAny<Exception>(() => connection.UpdateItem(Northwind, new[] { Value("numberofemployees", "60") }.ToList(), new[] { Value("numberofemployees", "45") }.ToList()));
-                Assert.StartsWith("Update conflict.", conflict.Message);
+                Assert.Equal("Update conflict. Your recent changes weren't saved because someone else modified this entry while you were editing.", conflict.Message);
                 Assert.Equal(50, (int)host.Record(Northwind)["numberofemployees"]);
             }
         }
