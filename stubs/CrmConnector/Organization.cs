@@ -222,10 +222,10 @@ namespace Microsoft.Xrm.Tooling.Connector
             foreach (var link in query.LinkEntities)
                 rows = Join(rows, link, null, ++position);
             rows = rows.Where(row => Matches(query.Criteria, row, table)).ToList();
+            var comparer = Comparer<object>.Create((a, b) => Compare(a, b) ?? (a == null ? (b == null ? 0 : -1) : 1));
             foreach (var order in query.Orders.Reverse())
             {
                 table.TypeOf(order.AttributeName);
-                var comparer = Comparer<object>.Create((a, b) => Compare(a, b) ?? (a == null ? (b == null ? 0 : -1) : 1));
                 rows = order.OrderType == OrderType.Descending
                     ? rows.OrderByDescending(row => Value(row, order.AttributeName), comparer).ToList()
                     : rows.OrderBy(row => Value(row, order.AttributeName), comparer).ToList();
@@ -250,12 +250,12 @@ namespace Microsoft.Xrm.Tooling.Connector
             table.TypeOf(link.LinkToAttributeName);
             var columns = link.Columns ?? new ColumnSet();
             columns.Columns.ToList().ForEach(c => table.TypeOf(c));
+            var candidates = table.Records.Where(r => Matches(link.LinkCriteria, r.Attributes.ToDictionary(a => a.Key, a => a.Value), table)).ToList();
             var joined = rows.SelectMany(row =>
             {
                 var parentValue = Value(row, parentAlias == null ? link.LinkFromAttributeName : parentAlias + "." + link.LinkFromAttributeName);
-                var matches = table.Records
+                var matches = candidates
                     .Where(r => parentValue != null && Compare(r.Attributes.TryGetValue(link.LinkToAttributeName, out var v) ? v : null, parentValue) == 0)
-                    .Where(r => Matches(link.LinkCriteria, r.Attributes.ToDictionary(a => a.Key, a => a.Value), table))
                     .Select(r =>
                     {
                         var combined = new Dictionary<string, object>(row);
