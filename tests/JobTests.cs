@@ -134,6 +134,10 @@ namespace Tests
                 host.Connection.ClientSecret = "secret";
                 using (host.Open()) { }
                 Assert.Contains("Status: Enabled", host.Service.GetDashboardContent(host.Context, InstanceId));
+
+                host.Connection.Url = host.OrganizationPath + "<b>";
+                Assert.ThrowsAny<Exception>(() => host.Open());
+                Assert.Contains(host.OrganizationPath + "&lt;b&gt;&#39;.</p>", host.Service.GetDashboardContent(host.Context, InstanceId));
             }
         }
 

@@ -113,14 +113,14 @@ namespace CyviRel.EOT.Dynamics.DashboardGeneration
         }
 
         /// <summary>
-        /// The panel title is the numeric object type ID. The description is placed into the HTML
-        /// markup exactly as given.
+        /// The panel title is the numeric object type ID. The description is HTML-encoded before it
+        /// is placed into the markup.
         /// </summary>
         private static DashboardPanel CreateDescriptionPanel(long objType, string description)
         {
             var descriptionPanel = new DashboardPanel();
             descriptionPanel.Title = objType.ToString();
-            var customContent = "<p style='color: red'>" + description + "</p>";
+            var customContent = "<p style='color: red'>" + System.Net.WebUtility.HtmlEncode(description) + "</p>";
 
             descriptionPanel.InnerContent = new DashboardCustomContent(customContent);
             return descriptionPanel;
