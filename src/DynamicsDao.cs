@@ -493,8 +493,8 @@ namespace CyviRel.EOT.Dynamics
 
 			// Conflict check: any property whose pre-edit value differs from the value now in CRM
 			// means the record changed since it was last read, so the update is refused before
-			// anything is written.
-			if (GetUpdatedProperties(entityFromCrm.Attributes, previousProperties, context).Any())
+			// anything is written. Without previous properties nothing is checked.
+			if (previousProperties != null && GetUpdatedProperties(entityFromCrm.Attributes, previousProperties, context).Any())
 				throw new DynamicsUpdateConflictException();
 
 			// Skipping null propeties if missing from CRM

@@ -395,6 +395,19 @@ namespace Tests
         }
 
         [Fact]
+        public void TheDaoUpdatesWithoutPreviousProperties()
+        {
+            using (var host = new TestHost())
+            {
+                var dao = new DynamicsDao(host.Connection, null, null);
+                var account = new EntityInfo("account");
+                account.Refresh(dao);
+                dao.UpdateEntity(account, Northwind, null, new[] { new KeyValuePair<string, object>("name", "N") }, new ConnectionContext { Dao = dao });
+                Assert.Equal("N", (string)host.Record(Northwind)["name"]);
+            }
+        }
+
+        [Fact]
         public void DeleteIsRefusedWithoutAllowDeleteOrThePrimaryKey()
         {
             using (var host = new TestHost())
