@@ -55,8 +55,8 @@ namespace CyviRel.EOT.Dynamics
                     new DynamicsTypeMapping<DateTime, DateTime>(
                         (rc, crmValue) =>
                         {
-                            // The hour shift applied here on read is applied with the same sign
-                            // again on write, so AddHours of 2 moves 10:00 to 12:00 both ways.
+                            // The hour shift applied here on read is reversed on write, so
+                            // AddHours of 2 reads 10:00 as 12:00 and writes 12:00 back as 10:00.
                             if (rc.OffsetOperation == RequestedColumn.TimeOffsetOperation.AddHours) 
                             {
                                 crmValue = crmValue.AddHours(rc.HoursOffset);
@@ -80,11 +80,11 @@ namespace CyviRel.EOT.Dynamics
                         {
                             if (rc.OffsetOperation == RequestedColumn.TimeOffsetOperation.AddHours)
                             {
-                                mfValue = mfValue.AddHours(rc.HoursOffset);
+                                mfValue = mfValue.AddHours(-rc.HoursOffset);
                             }
                             else if (rc.OffsetOperation == RequestedColumn.TimeOffsetOperation.SubstractHours)
                             {
-                                mfValue = mfValue.AddHours(-rc.HoursOffset);
+                                mfValue = mfValue.AddHours(rc.HoursOffset);
                             }
                             else if (rc.OffsetOperation == RequestedColumn.TimeOffsetOperation.TZConversion)
                             {
