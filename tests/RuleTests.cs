@@ -141,6 +141,7 @@ namespace Tests
         [InlineData(AttributeValueFilterOperator.Unequal, "\"abc\"", "String", "name <> \"abc\"")]
         [InlineData(AttributeValueFilterOperator.GreaterThanOrEqual, "5", "Integer", "name >= 5")]
         [InlineData(AttributeValueFilterOperator.NotNull, null, "String", "name is not null")]
+        [InlineData(AttributeValueFilterOperator.Equal, null, "String", "")]
         public void FilterStatementsQuoteOnlyStringAttributes(AttributeValueFilterOperator op, string value, string type, string expected)
         {
             var mapping = new ColumnMappingData { SourceColumnName = "name", DynamicsAttributeType = type, Filter = new AttributeValueFilter { Operator = op, ValueToCompareTo = value } };

@@ -217,8 +217,8 @@ namespace CyviRel.EOT.Dynamics.Configuration
 
         /// <summary>
         /// Returns the column name followed by the condition, for example name = "abc" for a String
-        /// attribute. With no filter the result is an empty string. If the operator is undefined,
-        /// only the column name and a trailing space remain.
+        /// attribute. With no filter, or an operator that lacks its value, the result is an empty
+        /// string. If the operator is undefined, only the column name and a trailing space remain.
         /// </summary>
         public string GetFilterStatement()
         {
@@ -229,7 +229,7 @@ namespace CyviRel.EOT.Dynamics.Configuration
             // Quoting applies only when the attribute type is exactly "String".
             bool filterWithString = DynamicsAttributeType == "String";
 
-            if (Filter != null)
+            if (Filter != null && Filter.IsFilterConditionSet())
                 complexFilterStatement = this.SourceColumnName + " " + this.Filter.GetFilterConditionString(filterWithString);
 
             return complexFilterStatement;
