@@ -415,7 +415,10 @@ namespace CyviRel.EOT.Dynamics {
 	                fetchQuery = Context.Dao.ConvertFetchXml(fetchXml);
 	                Context.FetchXmlQuery = fetchQuery;
 				}
+			}
 
+			// An empty FetchXML file counts as no FetchXML, as in GetItems.
+			if (fetchQuery != null) {
                 // With FetchXML, the entity comes from the query's root entity, not from
                 // EntityName in the configuration.
                 Context.CurrentEntity = fetchQuery.EntityName;

@@ -318,6 +318,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEmptyFetchXmlFileReadsTheConfiguredEntity()
+        {
+            using (var host = new TestHost())
+            {
+                host.Config.CustomConfiguration.FetchXml = Path.Combine(host.Folder, "query.xml");
+                File.WriteAllText(host.Config.CustomConfiguration.FetchXml, "");
+                Assert.Equal(new[] { "Contoso", "Fabrikam", "Northwind" }, host.Refresh().Select(r => r[6]));
+            }
+        }
+
+        [Fact]
         public void AllAttributesAreListedWithCustomOnesLastAndUnreadableOnesSkipped()
         {
             using (var host = new TestHost())
