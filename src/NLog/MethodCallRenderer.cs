@@ -43,7 +43,7 @@ namespace CyviRel.EOT.Dynamics.NLog
                 builder.AppendFormat("{0} - {1}: ", method, phase.ToString());
 
                 // Output all parameters if specified or none exist
-                string paramValues = string.Join("\", \"", (logEvent.Parameters ?? new object[0]).Select(p => p.ToString()).ToArray());
+                string paramValues = string.Join("\", \"", (logEvent.Parameters ?? new object[0]).Select(p => p?.ToString()).ToArray());
 
                 if (!string.IsNullOrEmpty(paramValues))
                 {
@@ -83,7 +83,7 @@ namespace CyviRel.EOT.Dynamics.NLog
                         if (logEvent.Parameters != null && logEvent.Parameters.Length > 0 &&
                             logEvent.Parameters.Length == 1)
                         {
-                            string param = logEvent.Parameters[0].ToString();
+                            string param = logEvent.Parameters[0]?.ToString();
 
                             builder.Append(param);
                         }
