@@ -94,13 +94,12 @@ namespace CyviRel.EOT.Dynamics.NLog
                         logEvent.Parameters.Length > 0)
                     {
                         // Index is 1-based, so "1" is the first argument. Text that is not a
-                        // number makes int.Parse throw, and zero or negative values give a
-                        // negative index.
-                        int index = int.Parse(Parameter) - 1;
+                        // number, zero, a negative value or one beyond the arguments adds nothing.
+                        int index = int.TryParse(Parameter, out int number) ? number - 1 : -1;
 
-                        if (index < logEvent.Parameters.Length)
+                        if (index >= 0 && index < logEvent.Parameters.Length)
                         {
-                            string param = logEvent.Parameters[index].ToString();
+                            string param = logEvent.Parameters[index]?.ToString();
 
                             builder.Append(param);
                         }
