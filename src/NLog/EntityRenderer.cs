@@ -122,11 +122,11 @@ namespace CyviRel.EOT.Dynamics.NLog
                     string fieldValue;
 
                     // Formatted values, such as option labels, are preferred over raw values. A
-                    // null raw value would throw on ToString.
+                    // null raw value renders empty.
                     if (entity.FormattedValues.Contains(kvp.Key))
                         fieldValue = entity.FormattedValues[kvp.Key];
                     else
-                        fieldValue = kvp.Value.ToString();
+                        fieldValue = kvp.Value?.ToString();
 
                     return string.Format("{0}='{1}'", kvp.Key, fieldValue);
                 }).ToList();
@@ -139,7 +139,7 @@ namespace CyviRel.EOT.Dynamics.NLog
                 if (entity.FormattedValues.Contains(Field))
                     return entity.FormattedValues[Field];
                 else if (entity.Attributes.Contains(Field))
-                    return (entity.Attributes[Field].ToString());
+                    return (entity.Attributes[Field]?.ToString());
                 else
                 {
                     // unable to find any meaningful info from the entity.
