@@ -15,8 +15,7 @@ namespace CyviRel.EOT.Dynamics
         /// <summary>
         /// Matches are consumed in sequence by NextMatch, and the regex is not anchored, so text
         /// that fits no condition is skipped rather than rejected. Inside a quoted value, a quote
-        /// or backslash must be escaped with a backslash, but the escape is kept in the captured
-        /// text as is.
+        /// or backslash must be escaped with a backslash, and the escape is removed from the value.
         /// </summary>
         private const string ConditionParseRegex =
             "\\s*(?<attribute>\\w+)\\s*(?:(?<null>is(?<notnull>\\s+not)?\\s+null)|(?<value>(?<operator>==?|<>|>|<|<=|>=)\\s*(?:(?<number>\\d+)|\"(?<string>(?:\\\\[\"\\\\]|[^\\\\\"])+)\")))(?:\\s+and\\s+)?";
@@ -50,7 +49,7 @@ namespace CyviRel.EOT.Dynamics
 
                     if (m.Groups["string"].Success == true)
                     {
-                        value = m.Groups["string"].Value;
+                        value = System.Text.RegularExpressions.Regex.Replace(m.Groups["string"].Value, "\\\\([\"\\\\])", "$1");
                     }
                     else
                     {

@@ -48,7 +48,7 @@ namespace Tests
             {
                 var entity = connection.GetEntityInfo("account");
                 var conditions = FilterParser.ParseFilterExpression("name = \"Con \\\"toso\\\"\" and numberofemployees > 5", entity).Conditions;
-                Assert.Equal(new object[] { "Con \\\"toso\\\"", 5 }, conditions.Select(c => c.Values.Single()));
+                Assert.Equal(new object[] { "Con \"toso\"", 5 }, conditions.Select(c => c.Values.Single()));
                 Assert.Throws<ArgumentException>(() => FilterParser.ParseFilterExpression("nosuchcolumn = 1", entity));
             }
         }
