@@ -235,11 +235,10 @@ namespace CyviRel.EOT.Dynamics.Configuration
 			if (parsedArgs.ContainsKey("ignoreconflicts"))
 			{
 				string ignoreConflictColumns = parsedArgs["ignoreconflicts"];
-				// Column names are not trimmed, so "a, b" only matches a column named " b" for the
-				// second entry.
+				// Column names are trimmed, so "a, b" matches the columns a and b.
 				foreach (var column in ignoreConflictColumns.Split(','))
 				{
-					var mapping = (ColumnMappingData)config.ColumnMapping.Find(x => x.SourceColumnName == column);
+					var mapping = (ColumnMappingData)config.ColumnMapping.Find(x => x.SourceColumnName == column.Trim());
 					if (mapping != null)
 						mapping.IgnoreOnUpdateConflict = true;
 				}
