@@ -63,11 +63,12 @@ namespace CyviRel.EOT.Dynamics
         }
 
         /// <summary>
-        /// Only a single "fetch all" column counts; throws if RequestedColumns was never set.
+        /// A "fetch all" column first or last counts, as in the DAO; throws if RequestedColumns was
+        /// never set.
         /// </summary>
         public bool NeedToFetchAllColumns()
         {
-            return (RequestedColumns.Count == 1 && RequestedColumns[0].FetchAllColumns);
+            return (RequestedColumns.Count > 0 && (RequestedColumns[0].FetchAllColumns || RequestedColumns[RequestedColumns.Count - 1].FetchAllColumns));
         }
 
         public void MapOrdinalToColumn(int ordinal, RequestedColumn column)

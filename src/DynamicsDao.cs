@@ -835,9 +835,8 @@ namespace CyviRel.EOT.Dynamics
 		)
 		{
 			ColumnSet cs = new ColumnSet();
-			// AllColumns is used only when the list holds exactly one entry and it requests all
-			// columns; a '*' among other names is passed through as a column name.
-			if (columns.Count == 1 && columns[0].FetchAllColumns) {
+			// AllColumns is used when the first or the last entry requests all columns.
+			if (columns.Count > 0 && (columns[0].FetchAllColumns || columns[columns.Count - 1].FetchAllColumns)) {
 				cs.AllColumns = true;
 			} else {
 				cs.AddColumns(
