@@ -68,7 +68,7 @@ namespace CyviRel.EOT.Dynamics
         /// </summary>
         public bool NeedToFetchAllColumns()
         {
-            return (RequestedColumns.Count > 0 && (RequestedColumns[0].FetchAllColumns || RequestedColumns[RequestedColumns.Count - 1].FetchAllColumns));
+            return RequestedColumn.FetchAllColumnsOf(RequestedColumns);
         }
 
         public void MapOrdinalToColumn(int ordinal, RequestedColumn column)

@@ -836,7 +836,7 @@ namespace CyviRel.EOT.Dynamics
 		{
 			ColumnSet cs = new ColumnSet();
 			// AllColumns is used when the first or the last entry requests all columns.
-			if (columns.Count > 0 && (columns[0].FetchAllColumns || columns[columns.Count - 1].FetchAllColumns)) {
+			if (RequestedColumn.FetchAllColumnsOf(columns)) {
 				cs.AllColumns = true;
 			} else {
 				cs.AddColumns(

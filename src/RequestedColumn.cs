@@ -22,6 +22,14 @@ namespace CyviRel.EOT.Dynamics
             get { return Name == "*"; }
         }
 
+        /// <summary>
+        /// All columns are fetched when the first or the last column of the list is the wildcard.
+        /// </summary>
+        public static bool FetchAllColumnsOf(List<RequestedColumn> columns)
+        {
+            return columns.Count > 0 && (columns[0].FetchAllColumns || columns[columns.Count - 1].FetchAllColumns);
+        }
+
         public enum TimeZoneType
         {
             Default,
