@@ -76,12 +76,12 @@ namespace CyviRel.EOT.Dynamics
             bool newSecret = connectionTracked && DynamicsDashboardGenerator.InstanceStateCollection[configuration.Declaration.ObjectTypeId.Value].Configuration != null && DynamicsDashboardGenerator.InstanceStateCollection[configuration.Declaration.ObjectTypeId.Value].Configuration.ClientSecret != null && DynamicsDashboardGenerator.InstanceStateCollection[configuration.Declaration.ObjectTypeId.Value].Configuration.ClientSecret != configuration.CustomConfiguration.Connection.ClientSecret;
             // Any authentication type other than client secret counts as clearing expiry, because
             // the expired state only concerns client secrets.
-            bool connectionExpired = configBeingUsed && configuration.CustomConfiguration.Connection.AuthType != Configuration.AuthenticationType.ClientSecret;
+            bool notClientSecret = configBeingUsed && configuration.CustomConfiguration.Connection.AuthType != Configuration.AuthenticationType.ClientSecret;
 
             // An Expired state is reset only by a changed secret or a switch away from
             // client-secret authentication; Error states and untracked instances are left as they
             // are.
-            if (connectionTracked && DynamicsDashboardGenerator.InstanceStateCollection[configuration.Declaration.ObjectTypeId.Value].State == CurrentConnectionState.Expired && (newSecret || connectionExpired))
+            if (connectionTracked && DynamicsDashboardGenerator.InstanceStateCollection[configuration.Declaration.ObjectTypeId.Value].State == CurrentConnectionState.Expired && (newSecret || notClientSecret))
             {
                 DynamicsDashboardGenerator.InstanceStateCollection[configuration.Declaration.ObjectTypeId.Value].State = CurrentConnectionState.Ok;
                 // The stored connection is replaced, so the next secret comparison is made against

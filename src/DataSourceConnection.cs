@@ -201,19 +201,19 @@ namespace CyviRel.EOT.Dynamics {
 			EntityInfo entityInfo = GetEntityInfo (Context.CurrentEntity);
 			entityInfo.Refresh (Context.Dao);
 
-			string fetchXMLRetreived = "";
+			string fetchXmlRetrieved = "";
 
 			// FetchXML is read only when the selected provider actually has content: a file path
 			// for LocalFile, or inline XML for FromConfiguration.
 			if ((Config.CustomConfiguration.ProviderType == FetchXmlProviderType.LocalFile
 				&& !string.IsNullOrWhiteSpace (Config.CustomConfiguration.FetchXml))
 				|| (Config.CustomConfiguration.ProviderType == FetchXmlProviderType.FromConfiguration && !string.IsNullOrWhiteSpace (Config.CustomConfiguration.XmlField))) {
-				fetchXMLRetreived = ReadFetchXmlFileContents ();
+				fetchXmlRetrieved = ReadFetchXmlFileContents ();
 			}
 
-			if (!string.IsNullOrEmpty(fetchXMLRetreived))
+			if (!string.IsNullOrEmpty(fetchXmlRetrieved))
 			{
-				QueryExpression fetchQuery = Context.Dao.ConvertFetchXml (fetchXMLRetreived);
+				QueryExpression fetchQuery = Context.Dao.ConvertFetchXml (fetchXmlRetrieved);
 				Context.FetchXmlQuery = fetchQuery;
 			}
 

@@ -536,8 +536,8 @@ namespace CyviRel.EOT.Dynamics
 			if (statuses.Any()) {
 				//Update of state codes.
 				try {
-					Guid gentityId = new Guid(entityId);
-					UpdateEntityState(entity.Name, gentityId, statuses);
+					Guid entityGuid = new Guid(entityId);
+					UpdateEntityState(entity.Name, entityGuid, statuses);
 				} catch (Exception x) {
 					throw new IOException(
 						string.Format("Updating the record '{0}' was otherwise succesfull but settings its state failed. Reason: {1}", entity.Name, x.Message)
@@ -633,29 +633,29 @@ namespace CyviRel.EOT.Dynamics
 				// statecode must be an OptionSetValue here; any other type throws
 				// InvalidCastException.
 				OptionSetValue stateOptionSet = ((OptionSetValue)stateVal);
-				int stateVal2 = stateOptionSet.Value;
+				int stateCode = stateOptionSet.Value;
 				// Configured default states are used when there are any; otherwise the built-in
 				// mapping below applies.
 				if (DefaultStatesDictionary != null && DefaultStatesDictionary.Count > 0)
 				{
 					//Use state mapping function
-					int status2 = 0;
-					bool statusFound = DefaultStatesDictionary.TryGetValue(stateVal2, out status2);
+					int defaultStatus = 0;
+					bool statusFound = DefaultStatesDictionary.TryGetValue(stateCode, out defaultStatus);
 					if (statusFound)
-						statusVal = new OptionSetValue(status2);
+						statusVal = new OptionSetValue(defaultStatus);
 					else
-						throw new ArgumentException(string.Format("The defaultstates-parameter did not have default statuscode for state '{0}'.", stateVal2));
+						throw new ArgumentException(string.Format("The defaultstates-parameter did not have default statuscode for state '{0}'.", stateCode));
 
 				}
 				else
 				{
 					//Use default mappings.
-					if (stateVal2 == 0)
+					if (stateCode == 0)
 						statusVal = new OptionSetValue(STATUSCODE_ACTIVE);
-					else if (stateVal2 == 1)
+					else if (stateCode == 1)
 						statusVal = new OptionSetValue(STATUSCODE_INACTIVE);
 					else
-						throw new ArgumentException(string.Format("No default statuscode-property for given statecode-property. Statecode was: {0}", stateVal2));
+						throw new ArgumentException(string.Format("No default statuscode-property for given statecode-property. Statecode was: {0}", stateCode));
 				}
 			}
 			else
@@ -685,12 +685,12 @@ namespace CyviRel.EOT.Dynamics
 		/// <param name="fetchXml">Fetch XML</param>
 		public QueryExpression ConvertFetchXml(string fetchXml)
 		{
-			FetchXmlToQueryExpressionRequest fetchRequest1 = new FetchXmlToQueryExpressionRequest
+			FetchXmlToQueryExpressionRequest fetchRequest = new FetchXmlToQueryExpressionRequest
 			{
 				FetchXml = fetchXml
 			};
-			FetchXmlToQueryExpressionResponse fetchResponse1 = (FetchXmlToQueryExpressionResponse)m_service.Execute(fetchRequest1);
-			return fetchResponse1.Query;
+			FetchXmlToQueryExpressionResponse fetchResponse = (FetchXmlToQueryExpressionResponse)m_service.Execute(fetchRequest);
+			return fetchResponse.Query;
 		}
 
 		/// <summary>

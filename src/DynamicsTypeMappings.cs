@@ -175,7 +175,7 @@ namespace CyviRel.EOT.Dynamics
                 return false;
             else
             {
-                bool target = false;
+                bool equal = false;
                 if (mfValue is string)
                 {
                     string mfString = (string)(mfValue ?? "");
@@ -183,7 +183,7 @@ namespace CyviRel.EOT.Dynamics
                     mfString = mfString.Replace("\r", "");
                     string crmString = (string)(crmValue ?? "");
                     crmString = crmString.Replace("\r", "");
-                    target = (mfString.Equals(crmString));                    
+                    equal = (mfString.Equals(crmString));                    
                 }
                 else
                 if (mfValue is DateTime)
@@ -193,12 +193,12 @@ namespace CyviRel.EOT.Dynamics
                     // The column's DateTimePart limits the comparison to the time or date part;
                     // otherwise the full value must match.
                     if (columnDefinition.DateTime == RequestedColumn.DateTimePart.Time)
-                        target = mfDate.TimeOfDay.Equals(crmDate.TimeOfDay);
+                        equal = mfDate.TimeOfDay.Equals(crmDate.TimeOfDay);
                     else
                     if (columnDefinition.DateTime == RequestedColumn.DateTimePart.Date)
-                        target = mfDate.Date.Equals(crmDate.Date);
+                        equal = mfDate.Date.Equals(crmDate.Date);
                     else
-                        target = mfDate.Equals(crmDate);
+                        equal = mfDate.Equals(crmDate);
                 }
                 else
                 if (mfValue is OptionSetValueCollection)
@@ -216,14 +216,14 @@ namespace CyviRel.EOT.Dynamics
                         if (mfItem != crmItem)
                             return false;
                     }
-                    target = true;
+                    equal = true;
                 }                
                 else
                 {
-                    target = mfValue.Equals(crmValue);
+                    equal = mfValue.Equals(crmValue);
                 }
 
-                return target;
+                return equal;
             }
         }
     }

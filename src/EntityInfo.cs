@@ -61,10 +61,10 @@ namespace CyviRel.EOT.Dynamics
             if (m_allColumns.Count == 0)
                 throw new InvalidOperationException();
 
-            AttributeMetadata target;
-            if (!m_allColumns.TryGetValue(name, out target))
+            AttributeMetadata attribute;
+            if (!m_allColumns.TryGetValue(name, out attribute))
                 throw new ArgumentException("Unknown column: " + name);
-            return target;
+            return attribute;
         }
 
         internal void Refresh(DynamicsDao dao)

@@ -24,10 +24,10 @@ namespace CyviRel.EOT.Dynamics
             ParseFilterExpression(string filterString, EntityInfo entityInfo)
         {
             System.Text.RegularExpressions.Regex
-                myRegex = new System.Text.RegularExpressions.Regex(ConditionParseRegex);
-            System.Text.RegularExpressions.Match m = myRegex.Match(filterString);
+                conditionRegex = new System.Text.RegularExpressions.Regex(ConditionParseRegex);
+            System.Text.RegularExpressions.Match m = conditionRegex.Match(filterString);
             Microsoft.Xrm.Sdk.Query.FilterExpression
-                fOut = new Microsoft.Xrm.Sdk.Query.FilterExpression();
+                filter = new Microsoft.Xrm.Sdk.Query.FilterExpression();
 
             while (m.Success)
             {
@@ -38,9 +38,9 @@ namespace CyviRel.EOT.Dynamics
                 if (m.Groups["null"].Success == true)
                 {
                     if (m.Groups["notnull"].Success == true)
-                        fOut.AddCondition(attribute, Microsoft.Xrm.Sdk.Query.ConditionOperator.NotNull);
+                        filter.AddCondition(attribute, Microsoft.Xrm.Sdk.Query.ConditionOperator.NotNull);
                     else
-                        fOut.AddCondition(attribute, Microsoft.Xrm.Sdk.Query.ConditionOperator.Null);
+                        filter.AddCondition(attribute, Microsoft.Xrm.Sdk.Query.ConditionOperator.Null);
                 }
                 else if (m.Groups["value"].Success == true)
                 {
@@ -73,13 +73,13 @@ namespace CyviRel.EOT.Dynamics
 
                     var condition = GetAsCondition(operatorString);
 
-                    fOut.AddCondition(attribute, condition, correctValue);
+                    filter.AddCondition(attribute, condition, correctValue);
                 }
 
                 m = m.NextMatch();
             }
 
-            return fOut;
+            return filter;
         }
 
         private static Microsoft.Xrm.Sdk.Query.ConditionOperator

@@ -156,8 +156,8 @@ namespace CyviRel.EOT.Dynamics.Configuration
 							{
 								// Only the text between the first and second colon is used.
 								string convert = param.Split(':')[1];
-								var booleanConvert = new Regex("^(?<function>[\\w*]*)([(]\\s*(?<parameters>.*)\\s*[)])*$");
-								var convertMatch = booleanConvert.Match(convert);
+								var functionAndParams = new Regex("^(?<function>[\\w*]*)([(]\\s*(?<parameters>.*)\\s*[)])*$");
+								var convertMatch = functionAndParams.Match(convert);
 								if (convertMatch.Success)
 								{
 									string function = convertMatch.Groups["function"].Value;

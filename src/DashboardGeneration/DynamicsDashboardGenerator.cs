@@ -70,7 +70,7 @@ namespace CyviRel.EOT.Dynamics.DashboardGeneration
         /// </summary>
         public StatusDashboard CreateSummaryDashboard(System.Collections.Generic.IEnumerable<Extensibility.Framework.Applications.ConfiguredInstanceData<ExternalObjectTypeConfiguration<ConfigurationRoot, ColumnMappingData>>> instanceData, ConcurrentDictionary<long, InstanceErrorState> instanceStateCollection)
         {
-            var newInsanceDataCollection = new System.Collections.Generic.List<Extensibility.Framework.Applications.ConfiguredInstanceData<ExternalObjectTypeConfiguration<ConfigurationRoot, ColumnMappingData>>>();
+            var newInstanceDataCollection = new System.Collections.Generic.List<Extensibility.Framework.Applications.ConfiguredInstanceData<ExternalObjectTypeConfiguration<ConfigurationRoot, ColumnMappingData>>>();
 
             foreach (var data in instanceData)
             {
@@ -87,18 +87,18 @@ namespace CyviRel.EOT.Dynamics.DashboardGeneration
 
                     // Create a new version of the data with the status.
                     var newInstanceData = new Extensibility.Framework.Applications.ConfiguredInstanceData<ExternalObjectTypeConfiguration<ConfigurationRoot, ColumnMappingData>>(data.InstanceId, data.Configuration, summary);
-                    newInsanceDataCollection.Add(newInstanceData);
+                    newInstanceDataCollection.Add(newInstanceData);
 
                 }
                 else
                 {
-                    newInsanceDataCollection.Add(data);
+                    newInstanceDataCollection.Add(data);
                 }
             }
 
             // The base generator must receive the rebuilt list; the incoming sequence still
             // carries the old statuses.
-            var statusDashboard = base.CreateSummaryDashboard(newInsanceDataCollection);
+            var statusDashboard = base.CreateSummaryDashboard(newInstanceDataCollection);
             
             // Description panels for configurations with an error.
             foreach (var errorState in instanceStateCollection)

@@ -82,7 +82,7 @@ namespace CyviRel.EOT.Dynamics.NLog
             var requestId = (Guid)logEvent.Properties["RequestId"];
             var entity = (Entity)logEvent.Parameters[0];
             var id = entity.Id;
-            var instance = entity.LogicalName;
+            var logicalName = entity.LogicalName;
 
             // Property takes precedence over Field when both are set.
             if (!string.IsNullOrEmpty(Property))
@@ -97,7 +97,7 @@ namespace CyviRel.EOT.Dynamics.NLog
                         return;
                     case "type":
                     case "logicalname":
-                        builder.Append(instance);
+                        builder.Append(logicalName);
                         return;
                 }
             }
@@ -109,7 +109,7 @@ namespace CyviRel.EOT.Dynamics.NLog
             {
                 var values = GetValue(entity);
                 builder.AppendFormat("{0} - {1} ({2}) VALUES( {3})",
-                    requestId.ToString(), instance, id, values);
+                    requestId.ToString(), logicalName, id, values);
             }
         }
 
