@@ -15,8 +15,8 @@ namespace CyviRel.EOT.Dynamics
     public class ConfigurationRoot
     {
         /// <summary>
-        /// Public constant for the provider name "BasicAuthentication"; nothing in this class reads
-        /// it.
+        /// The provider name "BasicAuthentication" that the data source offers to OAuth
+        /// configurations.
         /// </summary>
         public const string AuthenticationProviderName = "BasicAuthentication";
 

@@ -186,8 +186,7 @@ namespace CyviRel.EOT.Dynamics
             if (config?.CustomConfiguration?.Connection != null && config.CustomConfiguration.Connection.AuthType == Configuration.AuthenticationType.OAuth)
             {
 
-                Extensibility.Authentication.BasicAuthenticationInfo ai = new Extensibility.Authentication.BasicAuthenticationInfo("BasicAuthentication");
-                authInfos = new Extensibility.Authentication.AuthenticationInfoCollection();
+                Extensibility.Authentication.BasicAuthenticationInfo ai = new Extensibility.Authentication.BasicAuthenticationInfo(ConfigurationRoot.AuthenticationProviderName);
                 authInfos.Add(ai);
             }
 

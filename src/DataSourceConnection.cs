@@ -810,8 +810,7 @@ namespace CyviRel.EOT.Dynamics {
         /// </summary>
         private static string GetDisplayName(AttributeMetadata attribute)
         {
-            string name = attribute.LogicalName;
-            return name;
+            return attribute.LogicalName;
         }
 
         /// <summary>

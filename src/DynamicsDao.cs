@@ -166,7 +166,7 @@ namespace CyviRel.EOT.Dynamics
 			// This sets the process-wide protocol for every ServicePoint, not just this
 			// connection; TLS 1.2 is used when the settings specify none.
 			ServicePointManager.SecurityProtocol = (
-				settings.Security ?? SecurityProtocolType.Tls12
+				settings.Security ?? ConnectionSettings.DEFAULT_SECURITY_PROTOCOL
 			);
 
 			// Process-wide callback: accepts a certificate only when there are no policy errors,

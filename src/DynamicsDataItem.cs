@@ -96,8 +96,7 @@ namespace CyviRel.EOT.Dynamics
                         {
                             // With braces the Guid is also upper-cased, e.g. {1A2B...} rather than
                             // 1a2b...; without them it keeps the default lower-case form.
-                            string stringData = "{" + (data.ToString().ToUpper()) + "}";
-                            data = stringData;
+                            data = "{" + data.ToString().ToUpper() + "}";
                         }
                         else
                         {

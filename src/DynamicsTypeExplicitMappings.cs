@@ -76,28 +76,24 @@ namespace CyviRel.EOT.Dynamics
                         {
                             // Joins every selected option value with "; ", e.g. 3, 7 and 9 become
                             // "3; 7; 9".
-                            string data = ConvertMultiOptionSetToString(rc, crmObject, false);
-                            return data;
+                            return ConvertMultiOptionSetToString(rc, crmObject, false);
 
                         },
                         (rc, type, mfValue) =>
                         {
-                            object crmReferencesCollection = ConvertStringToMultiOptionSet(rc, mfValue, false);
-                            return crmReferencesCollection;
+                            return ConvertStringToMultiOptionSet(rc, mfValue, false);
                         }, () => null) },
 
                     { "multioptionsettostringsingle", new DynamicsTypeMapping<object, string>(
                         (rc, crmObject) =>
                         {
                             // Keeps only the first selected option, e.g. 3, 7 and 9 become "3".
-                            string data = ConvertMultiOptionSetToString(rc, crmObject, true);
-                            return data;
+                            return ConvertMultiOptionSetToString(rc, crmObject, true);
 
                         },
                         (rc, type, mfValue) =>
                         {
-                            object crmReferencesCollection = ConvertStringToMultiOptionSet(rc, mfValue, true);
-                            return crmReferencesCollection;
+                            return ConvertStringToMultiOptionSet(rc, mfValue, true);
                         }, () => null) },
              };
         }
@@ -152,7 +148,7 @@ namespace CyviRel.EOT.Dynamics
             List<OptionSetValue> values = new List<OptionSetValue>();
             // Each part between semicolons must parse as an integer after trimming, so an empty
             // string or a trailing ";" throws a FormatException.
-            string[] options = ((string)mfilesObject).Split(';');
+            string[] options = mfilesObject.Split(';');
             foreach (string option in options)
             {
                 int value = int.Parse(option.Trim());

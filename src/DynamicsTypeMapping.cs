@@ -93,7 +93,7 @@ namespace CyviRel.EOT.Dynamics
             {
                 if (mappedType == typeof(string))
                 {
-                    data = parameter.ToString(); ;
+                    data = parameter.ToString();
                 }
                 else
                 if (mappedType == typeof(int))

@@ -136,8 +136,8 @@ namespace CyviRel.EOT.Dynamics
                 // The lower-cased enum name becomes the conversion key. Parameters are added in
                 // the order false text, then true text, falling back to "false"/"true".
                 ExplicitConversion = columnMapping.BooleanValueConversionFunction.ToString().ToLower();
-                ExplicitConversionParameters.Add(columnMapping.FalseStringValue ?? "false");
-                ExplicitConversionParameters.Add(columnMapping.TrueStringValue ?? "true");
+                ExplicitConversionParameters.Add(columnMapping.FalseStringValue ?? ColumnMappingData.DEFAULT_FALSE_STRING);
+                ExplicitConversionParameters.Add(columnMapping.TrueStringValue ?? ColumnMappingData.DEFAULT_TRUE_STRING);
             }
             else if (columnMapping.MultiOptionSetValueConversionFunction != MultiOptionSetValueConversionMethod.NoConversion)
             {

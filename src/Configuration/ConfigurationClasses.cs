@@ -96,7 +96,8 @@ namespace CyviRel.EOT.Dynamics.Configuration
         }
 
         /// <summary>
-        /// Used only as editor defaults. The string properties below stay null until they are set.
+        /// The editor defaults, and the texts a conversion uses while the string properties below
+        /// are still null; they stay null until they are set.
         /// </summary>
         public const string DEFAULT_TRUE_STRING = "true";
         public const string DEFAULT_FALSE_STRING = "false";

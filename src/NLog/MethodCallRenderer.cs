@@ -24,8 +24,8 @@ namespace CyviRel.EOT.Dynamics.NLog
         }
 
         /// <summary>
-        /// Renders the specified environment variable and appends it to the specified
-        /// <see cref="T:System.Text.StringBuilder" />.
+        /// Renders the method call event, or the piece that Parameter picks, and appends it to the
+        /// specified <see cref="T:System.Text.StringBuilder" />.
         /// </summary>
         /// <param name="builder">The <see cref="T:System.Text.StringBuilder" /> to append the rendered data to.</param><param name="logEvent">Logging event.</param>
         protected override void Append(
